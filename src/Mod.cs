@@ -10,6 +10,7 @@ using ManageLegion.Source.Classes.Xml;
 using ManageLegion.Source.App;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using CRC32 = Force.Crc32.Crc32Algorithm;
 
 namespace ManageLegion.Source.Classes
 {
@@ -157,6 +158,8 @@ namespace ManageLegion.Source.Classes
                 }
 
                 List<ModFile> files = new List<ModFile>();
+                // A mod whose info sets UseCombineMode to true has all its files combined.
+                bool useCombine = string.Equals(Info.UseCombineMode, "true", StringComparison.OrdinalIgnoreCase);
 
                 foreach (ZipArchiveEntry entry in zip.Entries)
                 {
@@ -171,7 +174,7 @@ namespace ManageLegion.Source.Classes
                             // from content files; longer names ending in .jpg are kept.
                             if (!(entryPath.EndsWith(".jpg") && entryPath.Length == 6))
                             {
-                                files.Add(new ModFile(entry.FullName));
+                                files.Add(new ModFile(entry.FullName) { UseCombine = useCombine });
                             }
                         }
                     }

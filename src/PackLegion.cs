@@ -29,7 +29,7 @@ namespace ManageLegion.Source.Classes
 		{
 			// The archive sits in data_win64 beside the executable's folder. The DAT, NFO and BAK
 			// files share its base name.
-			PatchFatPath = Path.Combine(Path.GetDirectoryName(Settings.Packing.GameExecutablePath), "..\\data_win64\\patch.fat");
+			PatchFatPath = Path.Combine(Path.GetDirectoryName(Configuration.Settings.Packing.GameExecutablePath), "..\\data_win64\\patch.fat");
 			PatchDatPath = Path.ChangeExtension(PatchFatPath, "dat");
 			PatchNfoPath = Path.ChangeExtension(PatchFatPath, "nfo");
 			PatchBakPath = Path.ChangeExtension(PatchFatPath, "bak");
@@ -372,7 +372,7 @@ namespace ManageLegion.Source.Classes
 								MemoryStream memoryStream5 = new MemoryStream();
 								XmlDocument xmlDocument = new XmlDocument();
 								xmlDocument.Load(stream4);
-								Partial.Add[] addElements = modFile2.Partial.AddElements;
+								Partial.Add[] addElements = modFile2.Partial.AddElements.ToArray();
 								// Order is add, then remove, then replace. Remove and replace
 								// XPaths therefore see nodes added earlier, and replace never sees
 								// removed ones.
@@ -391,7 +391,7 @@ namespace ManageLegion.Source.Classes
 										}
 									}
 								}
-								Partial.Remove[] removeElements = modFile2.Partial.RemoveElements;
+								Partial.Remove[] removeElements = modFile2.Partial.RemoveElements.ToArray();
 								foreach (Partial.Remove remove in removeElements)
 								{
 									XmlNodeList xmlNodeList2 = xmlDocument.SelectNodes(remove.XPath);
@@ -400,14 +400,14 @@ namespace ManageLegion.Source.Classes
 										xmlNode2.ParentNode.RemoveChild(xmlNode2);
 									}
 								}
-								Partial.Replace[] replaceElements = modFile2.Partial.ReplaceElements;
+								Partial.Replace[] replaceElements = modFile2.Partial.ReplaceElements.ToArray();
 								foreach (Partial.Replace replace in replaceElements)
 								{
 									XmlNode newChild2 = replace.Node;
 									XmlNodeList xmlNodeList3 = xmlDocument.SelectNodes(replace.XPath);
 									foreach (XmlNode oldChild in xmlNodeList3)
 									{
-										oldChild.ParentNode.ReplaceChild(newChild2, oldChild);
+										oldChild.ParentNode.ReplaceChild(xmlDocument.ImportNode(newChild2, true), oldChild);
 									}
 								}
 								xmlDocument.Save(memoryStream5);
@@ -564,7 +564,7 @@ namespace ManageLegion.Source.Classes
 		{
 			// The caller's position is restored after the copy.
 			long position = stream.Position;
-			string outputFolder = Path.GetFullPath(Path.Combine(Settings.Data.ModsFolderPath, "output"));
+			string outputFolder = Path.GetFullPath(Path.Combine(Configuration.Settings.Data.ModsFolderPath, "output"));
 			string path2 = Path.GetFullPath(Path.Combine(outputFolder, path));
 			// The trailing separator stops a sibling folder such as "output2" from passing the
 			// check. GetFullPath has already resolved any "..".
