@@ -130,6 +130,7 @@ namespace ManageLegion.Source.Classes
 
                 XmlDocument infoDoc = new XmlDocument();
                 infoDoc.Load(infoEntryStream);
+                infoEntryStream.Dispose();
 
                 XmlSerializer serializer = new XmlSerializer(typeof(XmlModInfo.Info));
                 using (var reader = new XmlNodeReader(infoDoc))
@@ -154,6 +155,7 @@ namespace ManageLegion.Source.Classes
                     Stream partialEntryStream = partialEntry.Open();
                     Partial partial = new Partial();
                     partial.Deserialize(partialEntryStream);
+                    partialEntryStream.Dispose();
                     Partial = partial;
                 }
 
@@ -196,6 +198,7 @@ namespace ManageLegion.Source.Classes
                         // Copied into memory because the archive is closed at the end of this
                         // method; the returned stream is positioned at its end.
                         stream.CopyTo(ms);
+                        stream.Dispose();
                         images.Add(ms);
                     }
                 }
@@ -222,6 +225,7 @@ namespace ManageLegion.Source.Classes
                     var stream = entry.Open();
                     var ms = new MemoryStream();
                     stream.CopyTo(ms);
+                    stream.Dispose();
                     byte[] array = ms.ToArray();
                     long n = array.Length;
                     long length = entry.Length;
@@ -255,6 +259,7 @@ namespace ManageLegion.Source.Classes
                         var stream = file.Open();
                         var ms = new MemoryStream();
                         stream.CopyTo(ms);
+                        stream.Dispose();
                         // The stream is left positioned at its end after the copy.
                         modFile.Stream = ms;
                     }

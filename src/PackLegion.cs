@@ -177,6 +177,7 @@ namespace ManageLegion.Source.Classes
 				stream = File.OpenRead(text2);
 				LogStatus($"Common entry count: {fat3.SectionCompact.Items.Count}");
 			}
+			using (stream)
 			using (FileStream fileStream4 = File.Open(PatchDatPath, FileMode.Open, FileAccess.ReadWrite))
 			{
 				using (FileStream fileStream5 = File.Open(PatchFatPath, FileMode.Open, FileAccess.ReadWrite))

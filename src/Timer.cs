@@ -55,9 +55,9 @@ namespace ManageLegion.Source.Classes
             timer.Stop();
             stopWatch.Stop();
 
-            // After stopping, the displayed value becomes the negated last tick value, so a
-            // stopped timer is recognisable by a negative span; a second Stop flips it back.
-            ElapsedTimeSpan = ElapsedTimeSpan.Negate();
+            // After stopping, the displayed value is the whole elapsed time, including the part
+            // since the last tick.
+            ElapsedTimeSpan = stopWatch.Elapsed;
         }
 
         private void OnTick(object sender, EventArgs e)

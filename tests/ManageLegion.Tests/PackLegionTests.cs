@@ -134,7 +134,7 @@ namespace ManageLegion.Tests
         {
             using (GameFolder game = new GameFolder())
             {
-                game.WriteArchive("patch", Over16GiB, (CRC64_WD2.Compute("data/x.xml"), Bytes("<Root><A /><B /><C /></Root>"), 0, 28));
+                game.WriteArchive("patch", Over16GiB, (CRC64_WD2.Compute("data/x.xml"), Bytes("<Root><A /><B /><C /><B /></Root>"), 0, 33));
                 Mod mod = game.WriteMod(Info, "<Partial><File Path=\"data/x.xml\"><Add XPath=\"/Root\"><D /></Add>" +
                     "<Remove XPath=\"/Root/A\" /><Replace XPath=\"/Root/B\"><E /></Replace></File></Partial>");
 
@@ -142,7 +142,7 @@ namespace ManageLegion.Tests
 
                 XmlDocument packed = new XmlDocument();
                 packed.Load(new MemoryStream(game.ReadPacked(game.ReadFat(), CRC64_WD2.Compute("data/x.xml"))));
-                Assert.Equal("<Root><E /><C /><D /></Root>", packed.DocumentElement.OuterXml);
+                Assert.Equal("<Root><E /><C /><E /><D /></Root>", packed.DocumentElement.OuterXml);
             }
         }
 

@@ -86,7 +86,7 @@ namespace ManageLegion.Tests
         }
 
         [Fact]
-        public void TimerShowsTheElapsedTimeNegatedOnceStopped()
+        public void TimerShowsTheElapsedTimeOnceStopped()
         {
             Timer timer = new Timer();
             DispatcherFrame frame = new DispatcherFrame();
@@ -100,8 +100,11 @@ namespace ManageLegion.Tests
             end.Start();
             Dispatcher.PushFrame(frame);
             timer.Stop();
+            TimeSpan stopped = timer.ElapsedTimeSpan;
+            timer.Stop();
 
-            Assert.True(timer.ElapsedTimeSpan <= TimeSpan.FromSeconds(-1), timer.ElapsedTimeSpan.ToString());
+            Assert.True(stopped >= TimeSpan.FromMilliseconds(1500), stopped.ToString());
+            Assert.Equal(stopped, timer.ElapsedTimeSpan);
         }
     }
 }
