@@ -97,12 +97,11 @@ namespace ManageLegion.Source.Classes
 			// Restoring first makes each pack start from the unmodded archive and removes the
 			// backup that the check below requires to be absent.
 			Restore();
-			List<ModFile> list = new List<ModFile>();
-			Mod[] array = mods;
-			foreach (Mod mod in array)
+			List<ModFile> modFiles = new List<ModFile>();
+			foreach (Mod mod in mods)
 			{
 				mod.GetFiles();
-				list.AddRange(mod.Files);
+				modFiles.AddRange(mod.Files);
 				if (mod.Partial == null)
 				{
 					continue;
@@ -113,44 +112,42 @@ namespace ManageLegion.Source.Classes
 				{
 					ModFile modFile = new ModFile(file.Path);
 					modFile.Partial = file;
-					ModFile item = modFile;
-					list.Add(item);
+					modFiles.Add(modFile);
 				}
 			}
-			foreach (ModFile item2 in list)
+			foreach (ModFile modFile in modFiles)
 			{
 				// The common archive is opened only if some file needs a base to merge into.
-				if (item2.UseCombine || item2.Partial != null)
+				if (modFile.UseCombine || modFile.Partial != null)
 				{
 					NeedCombine = true;
 					break;
 				}
 			}
-			LogStatus($"Packing {list.Count} modded files...");
-			string text = Path.Combine(Path.GetDirectoryName(PatchFatPath), "common.fat");
-			Utility.Log($"Patch archive: \n\t{PatchFatPath}\nCommon archive: \n\t{text}");
+			LogStatus($"Packing {modFiles.Count} modded files...");
+			string commonFatPath = Path.Combine(Path.GetDirectoryName(PatchFatPath), "common.fat");
+			Utility.Log($"Patch archive: \n\t{PatchFatPath}\nCommon archive: \n\t{commonFatPath}");
 			LogStatus("Deserializing Patch archive...");
 			if (!File.Exists(PatchDatPath) || !File.Exists(PatchFatPath))
 			{
 				throw new FileNotFoundException("Patch archive path is invalid or does not exist!");
 			}
 			Fat fat = new Fat();
-			string path = Path.ChangeExtension(PatchFatPath, "bak");
-			ulong num = 0uL;
-			if (File.Exists(path))
+			ulong patchDatSize = 0uL;
+			if (File.Exists(PatchBakPath))
 			{
 				throw new Exception("Existing backup found - should not exist yet");
 			}
 			using (FileStream fileStream = File.OpenRead(PatchFatPath))
 			{
-				using (FileStream fileStream2 = File.Create(path))
+				using (FileStream fileStream2 = File.Create(PatchBakPath))
 				{
 					DirectoryInfo directoryInfo = new DirectoryInfo(Path.GetDirectoryName(PatchDatPath));
 					// The length is taken before anything is appended, so Restore can truncate
 					// back to exactly this size.
-					num = (ulong)Array.Find(directoryInfo.GetFiles(), (FileInfo f) => f.Name == Path.GetFileName(PatchDatPath)).Length;
-					LogStatus($"Patch DAT size: {num}");
-					fileStream2.WriteValueU64(num);
+					patchDatSize = (ulong)Array.Find(directoryInfo.GetFiles(), (FileInfo f) => f.Name == Path.GetFileName(PatchDatPath)).Length;
+					LogStatus($"Patch DAT size: {patchDatSize}");
+					fileStream2.WriteValueU64(patchDatSize);
 					fileStream2.WriteFromStream(fileStream, fileStream.Length);
 					LogStatus("Created backup");
 				}
@@ -160,36 +157,36 @@ namespace ManageLegion.Source.Classes
 				fat.Deserialize(fileStream);
 			}
 			LogStatus($"Patch entry count: {fat.SectionCompact.Items.Count}");
-			Stream stream = null;
-			Fat fat3 = new Fat();
+			Stream commonDatStream = null;
+			Fat commonFat = new Fat();
 			if (NeedCombine)
 			{
 				LogStatus("Deserializing Common archive...");
-				string text2 = Path.ChangeExtension(text, "dat");
-				if (!File.Exists(text2) || !File.Exists(text))
+				string commonDatPath = Path.ChangeExtension(commonFatPath, "dat");
+				if (!File.Exists(commonDatPath) || !File.Exists(commonFatPath))
 				{
 					throw new FileNotFoundException("Common archive does not exist!");
 				}
-				using (FileStream fileStream3 = File.OpenRead(text))
+				using (FileStream fileStream3 = File.OpenRead(commonFatPath))
 				{
-					fat3.Deserialize(fileStream3);
+					commonFat.Deserialize(fileStream3);
 				}
-				stream = File.OpenRead(text2);
-				LogStatus($"Common entry count: {fat3.SectionCompact.Items.Count}");
+				commonDatStream = File.OpenRead(commonDatPath);
+				LogStatus($"Common entry count: {commonFat.SectionCompact.Items.Count}");
 			}
-			using (stream)
+			using (commonDatStream)
 			using (FileStream fileStream4 = File.Open(PatchDatPath, FileMode.Open, FileAccess.ReadWrite))
 			{
 				using (FileStream fileStream5 = File.Open(PatchFatPath, FileMode.Open, FileAccess.ReadWrite))
 				{
 					fileStream5.Seek(0L, SeekOrigin.Begin);
 					fileStream4.Seek(0L, SeekOrigin.Begin);
-					List<ulong> list2 = new List<ulong>();
-					List<ulong> list3 = new List<ulong>();
-					List<ulong> list4 = new List<ulong>();
-					List<ulong> list5 = new List<ulong>();
+					List<ulong> replacedCompactIds = new List<ulong>();
+					List<ulong> addedCompactIds = new List<ulong>();
+					List<ulong> replacedExtendedIds = new List<ulong>();
+					List<ulong> addedExtendedIds = new List<ulong>();
 					LogStatus("Writing input files...");
-					for (int k = 0; k < list.Count; k++)
+					for (int i = 0; i < modFiles.Count; i++)
 					{
 						// Breaking out still reaches the FAT rewrite below, so entries already
 						// appended stay indexed.
@@ -198,7 +195,7 @@ namespace ManageLegion.Source.Classes
 							Cancel(doWorkEventArgs);
 							break;
 						}
-						ModFile modFile2 = list[k];
+						ModFile modFile2 = modFiles[i];
 						ulong fatEntryHash = GetFatEntryHash(modFile2.Path);
 						Stream stream2 = modFile2.Stream;
 						stream2?.Seek(0L, SeekOrigin.Begin);
@@ -207,12 +204,11 @@ namespace ManageLegion.Source.Classes
 							if (modFile2.UseCombine)
 							{
 								Stream stream3 = new MemoryStream();
-								Endian endian = Endian.Little;
-								uint num2 = stream2.ReadValueU32(endian);
-								uint num3 = stream2.ReadValueU16(endian);
+								uint magic = stream2.ReadValueU32(Endian.Little);
+								uint version = stream2.ReadValueU16(Endian.Little);
 								// Only files with this header are parsed. Any other file is
 								// exported and written unchanged.
-								if (num2 == 1178821230u && num3 == 3)
+								if (magic == Fcb.Magic && version == 3)
 								{
 									Fcb fcb = default(Fcb);
 									fcb.Deserialize(stream2);
@@ -229,32 +225,32 @@ namespace ManageLegion.Source.Classes
 										{
 											// Each read takes the field from the compact item when
 											// it is in use, and from the extended item otherwise.
-											ulong num4 = (fatEntry.FatItemCompact.IsCompact ? fatEntry.FatItemCompact.Offset : fatEntry.FatItem.Offset);
-											ulong num5 = (fatEntry.FatItemCompact.IsCompact ? fatEntry.FatItemCompact.CompressedSize : fatEntry.FatItem.CompressedSize);
-											fileStream4.Seek((long)num4, SeekOrigin.Begin);
+											ulong offset = (fatEntry.FatItemCompact.IsCompact ? fatEntry.FatItemCompact.Offset : fatEntry.FatItem.Offset);
+											ulong compressedSize = (fatEntry.FatItemCompact.IsCompact ? fatEntry.FatItemCompact.CompressedSize : fatEntry.FatItem.CompressedSize);
+											fileStream4.Seek((long)offset, SeekOrigin.Begin);
 											// ReadToMemoryStream takes an int length, so larger
 											// entries are refused.
-											if (num5 > int.MaxValue)
+											if (compressedSize > int.MaxValue)
 											{
 												throw new Exception("Patch base compressed size too big for integer");
 											}
-											memoryStream2 = fileStream4.ReadToMemoryStream((int)num5);
+											memoryStream2 = fileStream4.ReadToMemoryStream((int)compressedSize);
 											fatEntry2 = fatEntry;
 											Console.WriteLine("Found combine base file in patch: " + modFile2.Path);
 										}
 										else
 										{
-											FatEntry entry = fat3.GetEntry(fatEntryHash);
+											FatEntry entry = commonFat.GetEntry(fatEntryHash);
 											if (entry != null)
 											{
-												ulong num6 = (entry.FatItemCompact.IsCompact ? entry.FatItemCompact.Offset : entry.FatItem.Offset);
-												ulong num7 = (entry.FatItemCompact.IsCompact ? entry.FatItemCompact.CompressedSize : entry.FatItem.CompressedSize);
-												stream.Seek((long)num6, SeekOrigin.Begin);
-												if (num7 > int.MaxValue)
+												ulong offset = (entry.FatItemCompact.IsCompact ? entry.FatItemCompact.Offset : entry.FatItem.Offset);
+												ulong compressedSize = (entry.FatItemCompact.IsCompact ? entry.FatItemCompact.CompressedSize : entry.FatItem.CompressedSize);
+												commonDatStream.Seek((long)offset, SeekOrigin.Begin);
+												if (compressedSize > int.MaxValue)
 												{
 													throw new Exception("Common base compressed size too big for integer");
 												}
-												memoryStream2 = stream.ReadToMemoryStream((int)num7);
+												memoryStream2 = commonDatStream.ReadToMemoryStream((int)compressedSize);
 												fatEntry2 = entry;
                                                 Console.WriteLine("Found combine base file in common: " + modFile2.Path);
 											}
@@ -263,22 +259,21 @@ namespace ManageLegion.Source.Classes
 										{
 											throw new Exception("Could not combine entry: " + modFile2.Path);
 										}
-										ulong num8 = (fatEntry2.FatItemCompact.IsCompact ? fatEntry2.FatItemCompact.CompressedSize : fatEntry2.FatItem.CompressedSize);
-										byte b = (fatEntry2.FatItemCompact.IsCompact ? fatEntry2.FatItemCompact.CompressionScheme : fatEntry2.FatItem.CompressionScheme);
-										ulong num9 = (fatEntry2.FatItemCompact.IsCompact ? fatEntry2.FatItemCompact.UncompressedSize : fatEntry2.FatItem.UncompressedSize);
+										ulong baseCompressedSize = (fatEntry2.FatItemCompact.IsCompact ? fatEntry2.FatItemCompact.CompressedSize : fatEntry2.FatItem.CompressedSize);
+										byte baseScheme = (fatEntry2.FatItemCompact.IsCompact ? fatEntry2.FatItemCompact.CompressionScheme : fatEntry2.FatItem.CompressionScheme);
+										ulong baseUncompressedSize = (fatEntry2.FatItemCompact.IsCompact ? fatEntry2.FatItemCompact.UncompressedSize : fatEntry2.FatItem.UncompressedSize);
 										// Scheme 3 is LZ4LW and scheme 0 is stored as is. Any
 										// other scheme stops the pack. A short LZ4LW output counts
 										// as failure.
-										switch (b)
+										switch (baseScheme)
 										{
 											default:
 												throw new InvalidDataException("Unsupported compression scheme");
 											case 3:
 												{
-													int input = (int)num8;
-													int num10 = (int)num9;
-													LZ4LW.Decompress(memoryStream2, input, stream3, num10);
-													if ((int)stream3.Length != num10)
+													int uncompressedSize = (int)baseUncompressedSize;
+													LZ4LW.Decompress(memoryStream2, (int)baseCompressedSize, stream3, uncompressedSize);
+													if ((int)stream3.Length != uncompressedSize)
 													{
 														throw new InvalidDataException("Decompression failed");
 													}
@@ -288,17 +283,16 @@ namespace ManageLegion.Source.Classes
 												stream3 = memoryStream2;
 												break;
 										}
-										Fcb fcb2 = default(Fcb);
-										fcb2.Deserialize(stream2);
-										Fcb fcb3 = default(Fcb);
-										fcb3.Deserialize(stream3);
+										Fcb modFcb = default(Fcb);
+										modFcb.Deserialize(stream2);
+										Fcb baseFcb = default(Fcb);
+										baseFcb.Deserialize(stream3);
 										stream3.Close();
 										MemoryStream memoryStream3 = new MemoryStream();
-										Fcb fcb4 = fcb3;
 										// The mod's Fcb is merged into the base, and the merged
 										// result replaces the mod data that gets written.
-										fcb4.Combine(fcb2);
-										fcb4.Serialize(memoryStream3);
+										baseFcb.Combine(modFcb);
+										baseFcb.Serialize(memoryStream3);
 										stream2 = memoryStream3;
 										Utility.Log("Combined file: " + modFile2.Path);
 									}
@@ -315,29 +309,29 @@ namespace ManageLegion.Source.Classes
 								FatEntry fatEntry4 = null;
 								if (fatEntry3 != null)
 								{
-									ulong num11 = (fatEntry3.FatItemCompact.IsCompact ? fatEntry3.FatItemCompact.Offset : fatEntry3.FatItem.Offset);
-									ulong num12 = (fatEntry3.FatItemCompact.IsCompact ? fatEntry3.FatItemCompact.CompressedSize : fatEntry3.FatItem.CompressedSize);
-									fileStream4.Seek((long)num11, SeekOrigin.Begin);
-									if (num12 > int.MaxValue)
+									ulong offset = (fatEntry3.FatItemCompact.IsCompact ? fatEntry3.FatItemCompact.Offset : fatEntry3.FatItem.Offset);
+									ulong compressedSize = (fatEntry3.FatItemCompact.IsCompact ? fatEntry3.FatItemCompact.CompressedSize : fatEntry3.FatItem.CompressedSize);
+									fileStream4.Seek((long)offset, SeekOrigin.Begin);
+									if (compressedSize > int.MaxValue)
 									{
 										throw new Exception("Patch base compressed size too big for integer");
 									}
-									memoryStream4 = fileStream4.ReadToMemoryStream((int)num12);
+									memoryStream4 = fileStream4.ReadToMemoryStream((int)compressedSize);
 									fatEntry4 = fatEntry3;
 								}
 								else
 								{
-									FatEntry entry2 = fat3.GetEntry(fatEntryHash);
+									FatEntry entry2 = commonFat.GetEntry(fatEntryHash);
 									if (entry2 != null)
 									{
-										ulong num13 = (entry2.FatItemCompact.IsCompact ? entry2.FatItemCompact.Offset : entry2.FatItem.Offset);
-										ulong num14 = (entry2.FatItemCompact.IsCompact ? entry2.FatItemCompact.CompressedSize : entry2.FatItem.CompressedSize);
-										stream.Seek((long)num13, SeekOrigin.Begin);
-										if (num14 > int.MaxValue)
+										ulong offset = (entry2.FatItemCompact.IsCompact ? entry2.FatItemCompact.Offset : entry2.FatItem.Offset);
+										ulong compressedSize = (entry2.FatItemCompact.IsCompact ? entry2.FatItemCompact.CompressedSize : entry2.FatItem.CompressedSize);
+										commonDatStream.Seek((long)offset, SeekOrigin.Begin);
+										if (compressedSize > int.MaxValue)
 										{
 											throw new Exception("Common base compressed size too big for integer");
 										}
-										memoryStream4 = stream.ReadToMemoryStream((int)num14);
+										memoryStream4 = commonDatStream.ReadToMemoryStream((int)compressedSize);
 										fatEntry4 = entry2;
 									}
 								}
@@ -345,19 +339,18 @@ namespace ManageLegion.Source.Classes
 								{
 									throw new Exception("Could not combine partial entry: " + modFile2.Path);
 								}
-								ulong num15 = (fatEntry4.FatItemCompact.IsCompact ? fatEntry4.FatItemCompact.CompressedSize : fatEntry4.FatItem.CompressedSize);
-								byte b2 = (fatEntry4.FatItemCompact.IsCompact ? fatEntry4.FatItemCompact.CompressionScheme : fatEntry4.FatItem.CompressionScheme);
-								ulong num16 = (fatEntry4.FatItemCompact.IsCompact ? fatEntry4.FatItemCompact.UncompressedSize : fatEntry4.FatItem.UncompressedSize);
-								switch (b2)
+								ulong baseCompressedSize = (fatEntry4.FatItemCompact.IsCompact ? fatEntry4.FatItemCompact.CompressedSize : fatEntry4.FatItem.CompressedSize);
+								byte baseScheme = (fatEntry4.FatItemCompact.IsCompact ? fatEntry4.FatItemCompact.CompressionScheme : fatEntry4.FatItem.CompressionScheme);
+								ulong baseUncompressedSize = (fatEntry4.FatItemCompact.IsCompact ? fatEntry4.FatItemCompact.UncompressedSize : fatEntry4.FatItem.UncompressedSize);
+								switch (baseScheme)
 								{
 									default:
 										throw new InvalidDataException("Unsupported compression scheme");
 									case 3:
 										{
-											int input2 = (int)num15;
-											int num17 = (int)num16;
-											LZ4LW.Decompress(memoryStream4, input2, stream4, num17);
-											if ((int)stream4.Length != num17)
+											int uncompressedSize = (int)baseUncompressedSize;
+											LZ4LW.Decompress(memoryStream4, (int)baseCompressedSize, stream4, uncompressedSize);
+											if ((int)stream4.Length != uncompressedSize)
 											{
 												throw new InvalidDataException("Decompression failed");
 											}
@@ -404,11 +397,10 @@ namespace ManageLegion.Source.Classes
 								Partial.Replace[] replaceElements = modFile2.Partial.ReplaceElements.ToArray();
 								foreach (Partial.Replace replace in replaceElements)
 								{
-									XmlNode newChild2 = replace.Node;
 									XmlNodeList xmlNodeList3 = xmlDocument.SelectNodes(replace.XPath);
 									foreach (XmlNode oldChild in xmlNodeList3)
 									{
-										oldChild.ParentNode.ReplaceChild(xmlDocument.ImportNode(newChild2, true), oldChild);
+										oldChild.ParentNode.ReplaceChild(xmlDocument.ImportNode(replace.Node, true), oldChild);
 									}
 								}
 								xmlDocument.Save(memoryStream5);
@@ -421,67 +413,64 @@ namespace ManageLegion.Source.Classes
 						// That is why compressed and uncompressed sizes are equal and the scheme
 						// is 0.
 						fileStream4.Seek(0L, SeekOrigin.End);
-						ulong num18 = fatEntryHash;
-						ulong num19 = (ulong)fileStream4.Position;
-						uint num20 = (uint)stream2.Length;
-						uint num21 = num20;
-						byte b3 = 0;
+						ulong position = (ulong)fileStream4.Position;
+						uint size = (uint)stream2.Length;
+						byte scheme = 0;
 						FatEntry fatEntry5 = new FatEntry
 						{
-							Id = num18
+							Id = fatEntryHash
 						};
 						// The compact item holds offsets up to 2^34 − 1 (16 GiB − 1 byte). Beyond
 						// that it is set to all ones and the full FatItem carries offset and
 						// sizes.
-						if (num19 > 17179869183L)
+						if (position > 17179869183L)
 						{
 							fatEntry5.FatItemCompact = new FatItemCompact
 							{
-								Id = num18,
+								Id = fatEntryHash,
 								SeekAndSize = ulong.MaxValue
 							};
 							fatEntry5.FatItem = new FatItem
 							{
-								Id = num18,
-								Offset = num19,
-								UncompressedSize = num20,
-								CompressedSize = num21,
-								CompressionScheme = b3
+								Id = fatEntryHash,
+								Offset = position,
+								UncompressedSize = size,
+								CompressedSize = size,
+								CompressionScheme = scheme
 							};
 						}
 						else
 						{
-							fatEntry5.FatItemCompact = new FatItemCompact(num18, (uint)num19, num20, num21, b3);
+							fatEntry5.FatItemCompact = new FatItemCompact(fatEntryHash, (uint)position, size, size, scheme);
 						}
 						Console.WriteLine("FAT entry: " + fatEntry5);
-						// The id lists feed Reserialize: list2 holds replaced compact ids, list3
-						// added ids, list4 replaced extended ids and list5 added extended ids.
-						if (fat.SectionCompact.Items.ContainsKey(num18))
+						// The id lists feed Reserialize.
+						if (fat.SectionCompact.Items.ContainsKey(fatEntryHash))
 						{
 							// Only a new entry whose compact item is not compact is accepted. Both
 							// branches throw otherwise.
 							if (!fatEntry5.FatItemCompact.IsCompact)
 							{
-								FatItemCompact fatItemCompact = fat.SectionCompact.Items[num18];
-								if (fatItemCompact.IsCompact)
+								FatItemCompact existingItem = fat.SectionCompact.Items[fatEntryHash];
+								if (existingItem.IsCompact)
 								{
 									// The count before Add is the index the new extended item
 									// receives.
 									fatEntry5.FatItemCompact.PackAndType = (uint)fat.SectionExtended.Items.Count;
-									fat.SectionExtended.Items.Add(num18, fatEntry5.FatItem);
-									list5.Add(num18);
+									fat.SectionExtended.Items.Add(fatEntryHash, fatEntry5.FatItem);
+									addedExtendedIds.Add(fatEntryHash);
 								}
 								else
 								{
 									// An entry that was already extended keeps its slot, and its
 									// item is overwritten in place.
-									fatEntry5.FatItemCompact.PackAndType = fatItemCompact.PackAndType;
-									fat.SectionExtended.Items[num18] = fatEntry5.FatItem;
-									list4.Add(num18);
+									fatEntry5.FatItemCompact.PackAndType = existingItem.PackAndType;
+									fat.SectionExtended.Items[fatEntryHash] = fatEntry5.FatItem;
+									replacedExtendedIds.Add(fatEntryHash);
 								}
-								fatEntry5.FatItemCompact.FatOffset = fatItemCompact.FatOffset;
-								fat.SectionCompact.Items[num18] = fatEntry5.FatItemCompact;
-								list2.Add(num18);
+								fatEntry5.FatItemCompact.FatOffset = existingItem.FatOffset;
+								fat.SectionCompact.Items[fatEntryHash] = fatEntry5.FatItemCompact;
+								replacedCompactIds.Add(fatEntryHash);
 							}
 							else
 							{
@@ -494,12 +483,12 @@ namespace ManageLegion.Source.Classes
 							{
 								throw new NotSupportedException("Attempted to add compact FAT item");
 							}
-							fat.SectionExtended.Items.Add(num18, fatEntry5.FatItem);
+							fat.SectionExtended.Items.Add(fatEntryHash, fatEntry5.FatItem);
 							// Count − 1 after Add is the index of the item just added.
 							fatEntry5.FatItemCompact.PackAndType = (uint)(fat.SectionExtended.Items.Count - 1);
-							fat.SectionCompact.Items.Add(num18, fatEntry5.FatItemCompact);
-							list3.Add(num18);
-							list5.Add(num18);
+							fat.SectionCompact.Items.Add(fatEntryHash, fatEntry5.FatItemCompact);
+							addedCompactIds.Add(fatEntryHash);
+							addedExtendedIds.Add(fatEntryHash);
 						}
 						// Combining or Export may have moved the position, so rewind to copy the
 						// whole file.
@@ -508,15 +497,15 @@ namespace ManageLegion.Source.Classes
 					}
 					LogStatus("Serializing FAT...");
 					fileStream5.Seek(0L, SeekOrigin.Begin);
-					fat.Reserialize(fileStream5, list2.ToArray(), list3.ToArray(), list4.ToArray(), list5.ToArray());
+					fat.Reserialize(fileStream5, replacedCompactIds.ToArray(), addedCompactIds.ToArray(), replacedExtendedIds.ToArray(), addedExtendedIds.ToArray());
 				}
 			}
 			LogStatus($"New entry count: {fat.SectionCompact.Items.Values.Count}");
 			if (NeedCombine)
 			{
-				// stream is opened only when NeedCombine is set.
-				stream.Dispose();
-				stream.Close();
+				// commonDatStream is opened only when NeedCombine is set.
+				commonDatStream.Dispose();
+				commonDatStream.Close();
 			}
 			BackgroundWorker.ReportProgress(100);
 			LogStatus("Process finished successfully!");
