@@ -227,11 +227,9 @@ namespace ManageLegion.Source.Classes
                     stream.CopyTo(ms);
                     stream.Dispose();
                     byte[] array = ms.ToArray();
-                    long n = array.Length;
-                    long length = entry.Length;
                     // A decompressed size differing from the size recorded in the archive aborts
                     // the whole load.
-                    if (n != length)
+                    if (array.Length != entry.Length)
                     {
                         throw new Exception("Byte count mismatch");
                     }

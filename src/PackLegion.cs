@@ -534,9 +534,7 @@ namespace ManageLegion.Source.Classes
 		/// </summary>
 		private static float GetProgress(long current, long total)
 		{
-			float num = current;
-			float num2 = total;
-			return num / num2;
+			return (float)current / total;
 		}
 
 		private static void Cancel(DoWorkEventArgs doWorkEventArgs)

@@ -7,8 +7,7 @@ namespace ManageLegion.Source.Classes.Values.Hashes
             // Slash direction and letter case do not change the hash.
             string text = value.Replace("/", "\\").ToLower();
             ulong num = 14695981039346656037uL;
-            string text2 = text;
-            foreach (char c in text2)
+            foreach (char c in text)
             {
                 num *= 1099511628211uL;
                 num ^= c;
